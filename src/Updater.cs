@@ -215,12 +215,11 @@ namespace C4Updater
             var tcs = new TaskCompletionSource<int>();
             var process = new Process
             {
-                StartInfo = { FileName = fileName, Arguments = arg, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true },
-                EnableRaisingEvents = true
+                StartInfo = { FileName = fileName, Arguments = arg, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true }
             };
 
-            process.StartInfo.EnvironmentVariables.Add("LANG", "C");
-            process.StartInfo.EnvironmentVariables.Add("LC_ALL", "C");
+            process.StartInfo.EnvironmentVariables["LANG"] = "C";
+            process.StartInfo.EnvironmentVariables["LC_ALL"] = "C";
 
             if (workingDir != null)
                 process.StartInfo.WorkingDirectory = workingDir;
@@ -255,6 +254,7 @@ namespace C4Updater
                     process.BeginErrorReadLine();
                 }
                 processList.Add(process);
+                process.EnableRaisingEvents = true;
             }
             catch (Exception e)
             {
