@@ -158,7 +158,7 @@ namespace C4Updater
                 if (updateSearchTask.IsCompleted == false)
                     list = await updateSearchTask;
                 else if (initiateNewSearch)
-                    list = await updateGetList();
+                    list = await (updateSearchTask = Task.Run(() => updateSearch_sync()));
                 else
                     list = updateSearchTask.Result;
 
@@ -705,6 +705,8 @@ namespace C4Updater
                     print("Unable to update device: download error\n");
                     return;
                 }
+                if (updateBinPath == null)
+                    return;
             }
 
             C4Device selectedDevice = null;
@@ -936,8 +938,11 @@ namespace C4Updater
         {
             foreach (Process p in processList.ToList())
             {
-                p.Kill();
-                p.WaitForExit();
+                try
+                {
+                    p.Kill();
+                }
+                catch (Exception e) { }
             }
             try
             {
