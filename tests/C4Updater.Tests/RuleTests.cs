@@ -3,15 +3,16 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
+using messages = C4updater.Properties.messages;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace C4Updater.Tests
 {
+    [Collection("stand-ins")]
     public class DownloadTests
     {
         /* serves one request on 127.0.0.1 with the given status and body */
@@ -77,29 +78,101 @@ namespace C4Updater.Tests
         }
     }
 
-    public class MessageBoxTests
+    public class MessageBoxTests : WindowTest
     {
+        public MessageBoxTests(StandIns standIns) : base(standIns) { }
+
         [Fact]
         public void ShowNullClosesOnlyTheBoxesAboutADevice()
         {
-            var context = new WindowsFormsSynchronizationContext();
+            answers["Notice"] = answers["Device"] = box => { };
             DialogResult notice = DialogResult.None, deviceBox = DialogResult.None;
-            bool noticeOpenAfterShowNull = false;
-            context.Post(_ => notice = FlexibleMessageBox.Show("notice", "Notice", MessageBoxButtons.OK, MessageBoxIcon.Information, "http://127.0.0.1/", false), null);
-            context.Post(_ => deviceBox = FlexibleMessageBox.Show("device", "Device", MessageBoxButtons.YesNo, MessageBoxIcon.Question, null, true), null);
-            context.Post(_ => FlexibleMessageBox.Show((string)null), null);
-            context.Post(_ =>
+            string openAfterShowNull = null;
+            standIns.ui.Post(_ => notice = FlexibleMessageBox.Show("notice", "Notice", MessageBoxButtons.OK, MessageBoxIcon.Information, "http://127.0.0.1/", false), null);
+            standIns.ui.Post(_ =>
             {
-                var open = Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList();
-                noticeOpenAfterShowNull = open.Any(f => f.Text == "Notice") && !open.Any(f => f.Text == "Device");
-                open.Single(f => f.Text == "Notice").Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+                deviceBox = FlexibleMessageBox.Show("device", "Device", MessageBoxButtons.YesNo, MessageBoxIcon.Question, null, true);
+                var open = Application.OpenForms.OfType<Form>().Single(f => f.Modal && f.Visible);
+                openAfterShowNull = open.Text;
+                Click(open, "OK");
             }, null);
-            for (var end = DateTime.Now.AddSeconds(10); notice == DialogResult.None && DateTime.Now < end; Thread.Sleep(10))
-                Application.DoEvents();
-            Assert.True(noticeOpenAfterShowNull);
+            standIns.ui.Post(_ => FlexibleMessageBox.Show((string)null), null);
+            Wait(() => notice != DialogResult.None);
+            Assert.Equal("Notice", openAfterShowNull);
             Assert.NotEqual(DialogResult.Yes, deviceBox);
-            Assert.NotEqual(DialogResult.None, deviceBox);
             Assert.Equal(DialogResult.OK, notice);
+        }
+    }
+
+    public class UpdateRuleTests : WindowTest
+    {
+        public UpdateRuleTests(StandIns standIns) : base(standIns) { }
+
+        static readonly string success = messages.UpdateResults + ": " + messages.SuccessfulUpdate;
+
+        [Fact]
+        public void NewestFirmwareAndProgramOfTheListWin()
+        {
+            Serve("v1.2.0.9 http://updates.example/d/a.zip\n" +
+                  "fw v1.3.0 http://updates.example/d/b.zip\n" +
+                  "fw v1.2.9.9 http://updates.example/d/c.zip\n" +
+                  "beta v9.0.0.0 http://updates.example/d/d.zip\n" +
+                  "win v2.1.0.0 http://updates.example/d/e.exe\n" +
+                  "win v2.0.5 http://updates.example/d/f.exe\n");
+            string link = null;
+            answers[messages.AvailableSoftware] = box => { link = box.Controls.OfType<LinkLabel>().Single().Text; Click(box, "OK"); };
+            Start();
+            Wait(() => link != null);
+            Assert.Equal(messages.AvailableVersion + ": 1.3.0.0", Label("updateVersionLabel"));
+            Assert.Equal("http://updates.example/d/b.zip", form.updater.newestUpdate.path);
+            Assert.Equal("http://updates.example/d/e.exe", link);
+        }
+
+        [Fact]
+        public void OldDevicesAndOldPackagesGetThePromptsPushed()
+        {
+            var old = Plug("ttyUSB90", "v1.2.0.5");
+            Answer(messages.DeviceConnect, "Yes");
+            Start();
+            Wait(() => said.Contains(success));
+            Assert.True(File.Exists(Path.Combine(old, "fs", "en", "hello.raw")));
+            Assert.Equal("SN-ttyUSB90", File.ReadAllText(Path.Combine(old, "fs", "priv", "nv", "serial_no")));
+
+            answers.Remove(messages.DeviceConnect);
+            Unplug("ttyUSB90");
+            var recent = Plug("ttyUSB91", "v1.2.2.0");
+            Wait(() => said.Contains(messages.DeviceConnect + ": " + messages.DeviceFound + " " + messages.NoUpdatesAvailable));
+            Answer(messages.LocalUpdate, "Yes");
+            Do(() => form.updater.updateLocal(standIns.Package("v1.2.2.0", updateBin => File.WriteAllText(Path.Combine(updateBin, "pkgid.txt"), "01020200\n"))));
+            Wait(() => said.Count(s => s == success) == 2);
+            Assert.False(Directory.Exists(Path.Combine(recent, "fs", "en")));
+            Assert.Equal("SN-ttyUSB91", File.ReadAllText(Path.Combine(recent, "fs", "priv", "nv", "serial_no")));
+
+            Do(() => form.updater.updateLocal(standIns.Package("v1.2.0.6", updateBin => File.WriteAllText(Path.Combine(updateBin, "pkgid.txt"), "01020006\n"))));
+            Wait(() => said.Count(s => s == success) == 3);
+            Assert.True(File.Exists(Path.Combine(recent, "fs", "de", "hallo.cau")));
+            Assert.Equal("v1.2.0.6", Version("ttyUSB91"));
+        }
+
+        [Fact]
+        public void FailuresOfTheDownloadThePackageAndTheDeviceAreReported()
+        {
+            Plug("ttyUSB90", "v1.2.0.5");
+            Serve("fw v1.2.1.0 http://updates.example/d/missing.zip\n");
+            Answer(messages.DeviceConnect, "Yes");
+            Start();
+            Wait(() => said.Contains(messages.UpdateResults + ": " + messages.DownloadError));
+
+            standIns.Package("firmware", updateBin => Directory.Move(updateBin, updateBin + "_moved"));
+            Serve("fw v1.2.1.0 http://updates.example/d/firmware.zip\n");
+            Answer(messages.SearchForUpdate, "Yes");
+            Do(() => MenuItem("searchForUpdatesToolStripMenuItem").PerformClick());
+            Wait(() => said.Contains(messages.UpdateResults + ": " + messages.InvalidUpdate) && !form.updater.updateInProgress);
+
+            Answer(messages.LocalUpdate, "Yes");
+            Do(() => form.updater.updateLocal(standIns.Package("no_swupdate", updateBin => File.Delete(Path.Combine(updateBin, "c4_swupdate.xml")))));
+            Wait(() => said.Contains(messages.UpdateResults + ": " + messages.FailedUpdate));
+            Assert.Equal("v1.2.0.5", Version("ttyUSB90"));
         }
     }
 }
