@@ -875,9 +875,10 @@ namespace C4Updater
         }
         public void pathCleanup()
         {
-            if (updateBinPath != null)
+            if (updateFolderPath != null)
             {
-                Directory.Delete(updateBinPath, true);
+                Directory.Delete(updateFolderPath, true);
+                updateFolderPath = null;
                 updateBinPath = null;
             }
             if (zipFile != null)

@@ -158,7 +158,7 @@ namespace C4Updater.Tests
         {
             UpdateOnConnect();
             var updater = form.updater;
-            var files = new[] { updater.zipFile, updater.updateBinPath };
+            var files = new[] { updater.zipFile, updater.updateFolderPath };
             Assert.True(File.Exists(files[0]) && Directory.Exists(files[1]));
             Do(() => MenuItem("exitToolStripMenuItem").PerformClick());
             Wait(() => form.IsDisposed);
