@@ -12,7 +12,6 @@ namespace C4Updater.Tests
         public JobTests(StandIns standIns) : base(standIns) { }
 
         static readonly string offer = messages.DeviceConnect + ": " + messages.DeviceFound + " " + messages.NewUpdateSingle;
-        static readonly string success = messages.UpdateResults + ": " + messages.SuccessfulUpdate;
 
         /* a device at v1.2.0.5 plugged in, the offer on connect answered Yes, until the update's result */
         void UpdateOnConnect()
@@ -80,7 +79,7 @@ namespace C4Updater.Tests
         {
             Plug("ttyUSB90", "v1.2.1.0");
             Start();
-            Wait(() => said.Contains(messages.DeviceConnect + ": " + messages.DeviceFound + " " + messages.NoUpdatesAvailable));
+            Wait(() => said.Contains(noUpdates));
             Serve("fw v1.2.2.0 http://updates.example/downloads/ceecoachplus/update.zip\n");
             Answer(messages.SearchForUpdate, "Yes");
             Do(() => MenuItem("searchForUpdatesToolStripMenuItem").PerformClick());
@@ -94,7 +93,7 @@ namespace C4Updater.Tests
         {
             Plug("ttyUSB90", "v1.2.2.0");
             Start();
-            Wait(() => said.Contains(messages.DeviceConnect + ": " + messages.DeviceFound + " " + messages.NoUpdatesAvailable));
+            Wait(() => said.Contains(noUpdates));
             Do(() => MenuItem("devicesToolStripMenuItem").DropDownItems[0].PerformClick());
             Wait(() => said.Contains(success));
             Assert.Equal("v1.2.1.0", Version("ttyUSB90"));

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -19,10 +18,7 @@ namespace C4Updater.Tests
         static string Serve(HttpStatusCode status, byte[] body)
         {
             var listener = new HttpListener();
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            string url = "http://127.0.0.1:" + StandIns.FreePort() + "/";
             listener.Prefixes.Add(url);
             listener.Start();
             listener.BeginGetContext(ar =>
@@ -108,7 +104,6 @@ namespace C4Updater.Tests
     {
         public UpdateRuleTests(StandIns standIns) : base(standIns) { }
 
-        static readonly string success = messages.UpdateResults + ": " + messages.SuccessfulUpdate;
 
         [Fact]
         public void NewestFirmwareAndProgramOfTheListWin()
@@ -141,7 +136,7 @@ namespace C4Updater.Tests
             answers.Remove(messages.DeviceConnect);
             Unplug("ttyUSB90");
             var recent = Plug("ttyUSB91", "v1.2.2.0");
-            Wait(() => said.Contains(messages.DeviceConnect + ": " + messages.DeviceFound + " " + messages.NoUpdatesAvailable));
+            Wait(() => said.Contains(noUpdates));
             Answer(messages.LocalUpdate, "Yes");
             Do(() => form.updater.updateLocal(standIns.Package("v1.2.2.0", updateBin => File.WriteAllText(Path.Combine(updateBin, "pkgid.txt"), "01020200\n"))));
             Wait(() => said.Count(s => s == success) == 2);

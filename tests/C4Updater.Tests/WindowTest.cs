@@ -10,6 +10,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Microsoft.VisualBasic.FileIO;
 using Xunit;
+using messages = C4updater.Properties.messages;
 
 namespace C4Updater.Tests
 {
@@ -30,10 +31,7 @@ namespace C4Updater.Tests
             devices = Directory.CreateDirectory(Path.Combine(temp, "devices")).FullName;
             served = Directory.CreateDirectory(Path.Combine(temp, "served")).FullName;
             Package("update");
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             server = Process.Start(new ProcessStartInfo("python3", Path.Combine(stubs, "update_server.py") + " " + served + " " + port) { UseShellExecute = false });
             Environment.SetEnvironmentVariable("C4_DEVICES", devices);
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
@@ -53,6 +51,15 @@ namespace C4Updater.Tests
             for (var end = DateTime.Now.AddSeconds(10); ; Thread.Sleep(50))
                 try { new TcpClient("127.0.0.1", port).Close(); break; }
                 catch (SocketException) { Assert.True(DateTime.Now < end, "the update server does not start"); }
+        }
+
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         /* the sample package, changed in its copy of update_bin, zipped into served/NAME.zip */
@@ -84,6 +91,8 @@ namespace C4Updater.Tests
     [Collection("stand-ins")]
     public abstract class WindowTest : IDisposable
     {
+        protected static readonly string success = messages.UpdateResults + ": " + messages.SuccessfulUpdate;
+        protected static readonly string noUpdates = messages.DeviceConnect + ": " + messages.DeviceFound + " " + messages.NoUpdatesAvailable;
         protected readonly StandIns standIns;
         internal MainForm form;
         protected readonly List<string> said = new List<string>();
