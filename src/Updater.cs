@@ -37,7 +37,7 @@ namespace C4Updater
         ulong extractedPkgid;
         public HttpClient hc;
         public Task<string> updateSearchTask;
-        public const string updateUrl = "http://updates.example/downloads/ceecoachplus/latest-v2";
+        public const string updateUrl = "https://updates.example/downloads/ceecoachplus/latest-v2";
         public GitlabEntry newestUpdate;
         string newestGUIUrl;
         ulong GUIVersion;

@@ -32,7 +32,7 @@ namespace C4Updater.Tests
             Wait(() => link != null);
             Assert.Equal(messages.DeviceSwVersion + ": --", Label("deviceVersionLabel"));
             Assert.Equal(messages.AvailableVersion + ": 1.2.1.0", Label("updateVersionLabel"));
-            Assert.Equal("http://updates.example/downloads/ceecoachplus/C4UpdaterSetup.exe", link);
+            Assert.Equal("https://updates.example/downloads/ceecoachplus/C4UpdaterSetup.exe", link);
             Assert.Equal(new[] { messages.AvailableSoftware + ": " + messages.NewGUIAvailable }, said);
         }
 
@@ -80,7 +80,7 @@ namespace C4Updater.Tests
             Plug("ttyUSB90", "v1.2.1.0");
             Start();
             Wait(() => said.Contains(noUpdates));
-            Serve("fw v1.2.2.0 http://updates.example/downloads/ceecoachplus/update.zip\n");
+            Serve("fw v1.2.2.0 https://updates.example/downloads/ceecoachplus/update.zip\n");
             Answer(messages.SearchForUpdate, "Yes");
             Do(() => MenuItem("searchForUpdatesToolStripMenuItem").PerformClick());
             Wait(() => said.Contains(success));

@@ -153,13 +153,13 @@ namespace C4Updater.Tests
         public void FailuresOfTheDownloadThePackageAndTheDeviceAreReported()
         {
             Plug("ttyUSB90", "v1.2.0.5");
-            Serve("fw v1.2.1.0 http://updates.example/d/missing.zip\n");
+            Serve("fw v1.2.1.0 https://updates.example/d/missing.zip\n");
             Answer(messages.DeviceConnect, "Yes");
             Start();
             Wait(() => said.Contains(messages.UpdateResults + ": " + messages.DownloadError));
 
             standIns.Package("firmware", updateBin => Directory.Move(updateBin, updateBin + "_moved"));
-            Serve("fw v1.2.1.0 http://updates.example/d/firmware.zip\n");
+            Serve("fw v1.2.1.0 https://updates.example/d/firmware.zip\n");
             Answer(messages.SearchForUpdate, "Yes");
             Do(() => MenuItem("searchForUpdatesToolStripMenuItem").PerformClick());
             Wait(() => said.Contains(messages.UpdateResults + ": " + messages.InvalidUpdate) && !form.updater.updateInProgress);

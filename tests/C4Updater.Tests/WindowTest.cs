@@ -15,8 +15,9 @@ using messages = C4updater.Properties.messages;
 namespace C4Updater.Tests
 {
     /* Once for all tests: $C4_DEVICES, stubs/ first on PATH, the log folder, the update server
-       stand-in serving the folder `served` through http_proxy, and the thread of the windows, which
-       runs a message loop as the program's main thread does (Mono's WinForms wants one such thread) */
+       stand-in serving the folder `served` through https_proxy with its certificate trusted, and the
+       thread of the windows, which runs a message loop as the program's main thread does (Mono's
+       WinForms wants one such thread) */
     public class StandIns : IDisposable
     {
         public static readonly string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
@@ -36,7 +37,8 @@ namespace C4Updater.Tests
             Environment.SetEnvironmentVariable("C4_DEVICES", devices);
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "data"));
-            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + port);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(temp, "config"));
+            Environment.SetEnvironmentVariable("https_proxy", "http://127.0.0.1:" + port);
             Environment.SetEnvironmentVariable("no_proxy", "127.0.0.1");
             var started = new ManualResetEvent(false);
             uiThread = new Thread(() =>
@@ -51,6 +53,7 @@ namespace C4Updater.Tests
             for (var end = DateTime.Now.AddSeconds(10); ; Thread.Sleep(50))
                 try { new TcpClient("127.0.0.1", port).Close(); break; }
                 catch (SocketException) { Assert.True(DateTime.Now < end, "the update server does not start"); }
+            Process.Start(new ProcessStartInfo("cert-sync", "--quiet --user " + Path.Combine(stubs, "tls", "server.crt")) { UseShellExecute = false }).WaitForExit();
         }
 
         public static int FreePort()
@@ -104,7 +107,7 @@ namespace C4Updater.Tests
         protected WindowTest(StandIns standIns)
         {
             this.standIns = standIns;
-            Serve("fw v1.2.1.0 http://updates.example/downloads/ceecoachplus/update.zip\n");
+            Serve("fw v1.2.1.0 https://updates.example/downloads/ceecoachplus/update.zip\n");
         }
 
         protected void Serve(string list)
