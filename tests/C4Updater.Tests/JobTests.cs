@@ -69,7 +69,7 @@ namespace C4Updater.Tests
             UpdateOnConnect();
             Assert.Equal(new[] { offer, success }, said);
             Assert.Equal("v1.2.1.0", Version("ttyUSB90"));
-            Assert.Equal(messages.DeviceSwVersion + ": 1.2.1.0", Label("deviceVersionLabel"));
+            Wait(() => Label("deviceVersionLabel") == messages.DeviceSwVersion + ": 1.2.1.0");
             Assert.Equal(Updater.PROGRESSBAR_STEPS_DURING_UPDDATE_WITHOUT_PROMPTS + 4, progressMax);
             Assert.Equal(progressMax, progress);
         }
