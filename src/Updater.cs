@@ -143,7 +143,7 @@ namespace C4Updater
             {
                 return (updateGetList().Result);
             }
-            catch (Exception e) { }
+            catch (Exception e) { InvokeOnMainThread(() => print("ERROR while checking for updates:\n" + e.GetBaseException().Message + "\n")); }
             return null;
         }
 
@@ -234,7 +234,8 @@ namespace C4Updater
                 try
                 {
                     var p = (Process)sender;
-                    processList.Remove(p);
+                    lock (processList)
+                        processList.Remove(p);
                     p.WaitForExit();
                     tcs.SetResult(p.ExitCode);
                     p.Dispose();
@@ -253,7 +254,8 @@ namespace C4Updater
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
                 }
-                processList.Add(process);
+                lock (processList)
+                    processList.Add(process);
                 process.EnableRaisingEvents = true;
             }
             catch (Exception e)
@@ -341,7 +343,7 @@ namespace C4Updater
                 else
                     print("ERROR: " + dev.name + " ping failure: " + retVal + "\n");
             }
-            catch (Exception e) { }
+            catch (Exception e) { print("ERROR: " + dev.name + " check failure: " + e.Message + "\n"); }
             return null;
         }
 
@@ -687,6 +689,7 @@ namespace C4Updater
             }
 
             dev.beingUpdated = false;
+            deviceEvent(DeviceEvent.DeviceUpdateEnd, dev);
 
             print("progress counter: " + progress_counter + "(/" + progressSteps + ")\n");
             return success;
@@ -937,7 +940,10 @@ namespace C4Updater
         }
         public void cleanup()
         {
-            foreach (Process p in processList.ToList())
+            List<Process> processes;
+            lock (processList)
+                processes = processList.ToList();
+            foreach (Process p in processes)
             {
                 try
                 {
