@@ -13,14 +13,14 @@ import sys
 import urllib.parse
 
 tls_dir = os.path.join(os.path.dirname(os.path.abspath(__file__)), "tls")
-if not os.path.isfile(os.path.join(tls_dir, "server.crt")):
+crt, key = os.path.join(tls_dir, "server.crt"), os.path.join(tls_dir, "server.key")
+if not os.path.isfile(crt):
     os.makedirs(tls_dir, exist_ok=True)
     subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
                     "-subj", "/CN=updates.example", "-addext", "subjectAltName=DNS:updates.example",
-                    "-keyout", os.path.join(tls_dir, "server.key"), "-out", os.path.join(tls_dir, "server.crt")],
-                   check=True, stderr=subprocess.DEVNULL)
+                    "-keyout", key, "-out", crt], check=True, stderr=subprocess.DEVNULL)
 tls = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-tls.load_cert_chain(os.path.join(tls_dir, "server.crt"), os.path.join(tls_dir, "server.key"))
+tls.load_cert_chain(crt, key)
 
 
 class Handler(http.server.BaseHTTPRequestHandler):
