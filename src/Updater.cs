@@ -79,7 +79,7 @@ namespace C4Updater
 
             mainTaskScheduler = TaskScheduler.FromCurrentSynchronizationContext();
 
-            exeExt = @extension;
+            exeExt = extension;
 
             deviceList = new List<C4Device>();
 
@@ -96,10 +96,9 @@ namespace C4Updater
             print += log.Write;
         }
 
-        void InvokeOnMainThread(System.Action action)
+        void InvokeOnMainThread(Action action)
         {
-            var task = new System.Threading.Tasks.Task(action);
-            task.RunSynchronously(mainTaskScheduler);
+            new Task(action).RunSynchronously(mainTaskScheduler);
         }
 
         public async void beginSearchForUpdates()
@@ -417,7 +416,7 @@ namespace C4Updater
             }
 
             if ((deviceList.Count == 0) && (prevDeviceListCount!=0))
-                FlexibleMessageBox.Show((string)null);
+                FlexibleMessageBox.Show(null);
         }
 
         public async void performUpdate(UpdateType type)
