@@ -6,7 +6,7 @@ using messages = C4updater.Properties.messages;
 
 namespace C4Updater.Tests
 {
-    /* One test a job of ../shared/JOBS.md, through the main window with the stand-ins */
+    /* One test for each job the program does, through the main window with the stand-ins */
     public class JobTests : WindowTest
     {
         public JobTests(StandIns standIns) : base(standIns) { }
